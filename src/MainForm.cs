@@ -1198,7 +1198,7 @@ namespace RTEditor
         private void OpenRomFolderDialog()
         {
             using var fbd = new FolderBrowserDialog { Description = "Selecione uma pasta contendo os 28 arquivos extraídos da ROM Rolling Thunder (Rev 3)" };
-            if (Directory.Exists(@"C:\GEMINI_TESTE_AQUI")) fbd.InitialDirectory = @"C:\GEMINI_TESTE_AQUI";
+            if (Directory.Exists(@"C:\GEMINI_TESTE_AQUI")) fbd.SelectedPath = @"C:\GEMINI_TESTE_AQUI";
             if (fbd.ShowDialog(this) == DialogResult.OK) TryLoadRomFromPath(fbd.SelectedPath);
         }
 

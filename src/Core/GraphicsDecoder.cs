@@ -405,7 +405,7 @@ public sealed class GraphicsDecoder
         var frame = new int[w * h];
 
         int bgArgb = GetBackColorArgb(0x10);
-        Array.Fill(frame, bgArgb);
+        frame.AsSpan().Fill(bgArgb);
 
         bool[] layersEnabled = { showLayer0, showLayer1, showLayer2 };
         for (int layer = 0; layer < 3; layer++)
@@ -512,7 +512,7 @@ public sealed class GraphicsDecoder
         // Layer 0 gets the back colour as a real backdrop. The other layers get a dark checker so
         // that pen-7 holes show.
         int bg = meta.Layer == 0 ? GetBackColorArgb() : unchecked((int)0xFF1E222A);
-        Array.Fill(px, bg);
+        px.AsSpan().Fill(bg);
 
         // Grade xadrez de fundo para visualizar transparências das camadas 1 e 2
         if (meta.Layer > 0)
@@ -586,7 +586,7 @@ public sealed class GraphicsDecoder
     public Bitmap RenderChunkPresetThumbnail(RtChunkPreset preset, IReadOnlyList<RtMetatile>[] metatileLibs, int thumbSize = 96)
     {
         int[] canvas256 = new int[256 * 256];
-        Array.Fill(canvas256, GetBackColorArgb());
+        canvas256.AsSpan().Fill(GetBackColorArgb());
 
         var layersData = new[] { preset.Layer0, preset.Layer1, preset.Layer2 };
 

@@ -280,6 +280,9 @@ namespace RTEditor.Core
             };
         }
 
+        // SKELETON ONLY (to be replaced)
+        public static RomSpaceStats SerializeProjectToRoms(RtProject project, bool isTestOnly) => new RomSpaceStats();
+
         /// <summary>
         /// Packs all ten levels' enemies into sub3 at bankOffset: first ten per-level chunk pointer
         /// maps, then a shared empty record, then deduplicated per-chunk records. Pointers are

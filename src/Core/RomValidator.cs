@@ -290,10 +290,10 @@ public static class RomValidator
     /// <summary>
     /// Salva todas as modificações efetuadas no arquivo ZIP do MAME (Sempre criando copia automática .bak se .ZIP original estiver presente).
     /// </summary>
-    public static void SaveToZip(string targetZipPath, Dictionary<string, byte[]> romFiles, Dictionary<string, byte[]>? extraEntries = null, bool createBackupIfOriginal = true)
+    public static void SaveToZip(string targetZipPath, Dictionary<string, byte[]> romFiles, Dictionary<string, byte[]>? extraEntries = null, bool backupOriginal = true)
     {
         // Criar cópia de segurança do binário original do MAME
-        if (createBackupIfOriginal && File.Exists(targetZipPath))
+        if (backupOriginal && File.Exists(targetZipPath))
         {
             // The backup is written only once; later saves never overwrite it, so it keeps the
             // first pre-edit archive.

@@ -115,7 +115,7 @@ public static class RtCatalog
     /// Subtype choices for door placement, in display order; the values line up with the bits 0x38
     /// read by GetObjectName.
     /// </summary>
-    public static readonly IReadOnlyList<(byte Value, string Display)> DoorRewardModes = new[]
+    public static readonly IReadOnlyList<(byte Byte, string Label)> DoorRewardModes = new[]
     {
         ((byte)0x00, "0x00 — Porta Normal / Inimigos"),
         ((byte)0x18, "0x18 — Munição BULLET (Padrão Base)"),
@@ -129,7 +129,7 @@ public static class RtCatalog
     /// <summary>
     /// Pose byte choices offered when placing an enemy; values are written as given.
     /// </summary>
-    public static readonly IReadOnlyList<(byte Value, string Display)> EnemyPoses = new[]
+    public static readonly IReadOnlyList<(byte Byte, string Label)> EnemyPoses = new[]
     {
         ((byte)0x06, "0x06 — Patrulha / Andando (Esquerda)"),
         ((byte)0x04, "0x04 — Patrulha / Andando (Direita)"),

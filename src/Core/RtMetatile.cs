@@ -29,7 +29,7 @@ namespace RTEditor.Core
         }
 
         /// <summary>Retorna (code, attr) para a célula (tx,ty) ∈ [0..3]².</summary>
-        public (byte code, byte attr) GetTile(int tx, int ty)
+        public (byte TileCode, byte Attr) GetTile(int tx, int ty)
         {
             // Callers keep tx and ty in 0..3; tile (1,2) starts at (2*4+1)*2 = 18, code at byte 18
             // and attr at 19.

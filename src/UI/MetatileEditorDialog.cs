@@ -192,7 +192,7 @@ public sealed class MetatileEditorDialog : Form
             var pixels = new int[64];
             // Pixels start as the opaque backdrop colour, so pen 7 pixels and codes outside the
             // pool show the backdrop.
-            Array.Fill(pixels, unchecked((int)0xFF1E222A));
+            pixels.AsSpan().Fill(unchecked((int)0xFF1E222A));
 
             int code = _gfx.ResolveTileCode(_workingMeta.Layer, _tileBank, (byte)rawCode, _selectedAttr);
             // The unsigned compare rejects negative codes and codes at or past the end of the pool
