@@ -65,6 +65,41 @@ internal static class TestSupport
         return form;
     }
 
+    /// <summary>
+    /// Runs <paramref name="action"/>; each dialog that opens meanwhile is handed, in turn, to the
+    /// next of <paramref name="answers"/>, which must close it. Returns the dialogs' titles.
+    /// </summary>
+    public static List<string> WithDialogs(Action action, params Action<Form>[] answers)
+    {
+        var seen = new List<Form>();
+        EventHandler idle = (_, _) =>
+        {
+            foreach (var f in Application.OpenForms.Cast<Form>().ToArray())
+            {
+                if (f is MainForm || !f.Visible || seen.Contains(f)) continue;
+                seen.Add(f);
+                answers[seen.Count - 1](f);
+            }
+        };
+        Application.Idle += idle;
+        try { action(); }
+        finally { Application.Idle -= idle; }
+        return seen.Select(f => f.Text).ToList();
+    }
+
+    /// <summary>Clicks the button with this text in a dialog.</summary>
+    public static void Click(Form dialog, string text) => Controls(dialog).OfType<Button>().First(b => b.Text == text).PerformClick();
+
+    /// <summary>Answers a file dialog with a path, as a user typing it and pressing Open/Save.</summary>
+    public static void ChooseFile(Form dialog, string path)
+    {
+        Controls(dialog).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
+        Click(dialog, dialog.Controls.OfType<Button>().Any(b => b.Text == "Save") ? "Save" : "Open");
+    }
+
+    public static IEnumerable<Control> Controls(Control parent) =>
+        parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Controls(c)));
+
     public static T Field<T>(object owner, string name)
     {
         var f = owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public)
