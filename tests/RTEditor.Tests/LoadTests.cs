@@ -26,12 +26,15 @@ public class LoadTests
         var a = LevelSerializer.LoadProject(fromZip);
         var b = LevelSerializer.LoadProject(fromFolder);
         Assert.Equal(10, a.Levels.Count);
-        Assert.NotEmpty(a.Levels.Select(l => (l.WidthChunks, l.HeightChunks)).ToArray());
-        Assert.All(a.Levels, l => Assert.True(l.Enemies.Count >= 3 && l.Objects.Count >= 3));
+        Assert.Equal(new[] { "6x1", "8x1", "5x2", "10x1", "4x2", "7x1", "6x2", "12x1", "3x2", "9x1" }, a.Levels.Select(l => l.WidthChunks + "x" + l.HeightChunks));
+        Assert.Equal(new[] { 4, 5, 3, 4, 5, 3, 4, 5, 3, 5 }, a.Levels.Select(l => l.Enemies.Count));
+        Assert.All(a.Levels, l => Assert.Equal(4, l.Objects.Count));
         // Entities lie on several screens of each level.
         Assert.All(a.Levels, l => Assert.True(l.Enemies.Select(e => e.WorldX / 256).Distinct().Count() > 1));
         Assert.Equal(a.Levels.Select(l => l.Enemies.Count + "/" + l.Objects.Count), b.Levels.Select(l => l.Enemies.Count + "/" + l.Objects.Count));
-        Assert.Contains(a.Levels.SelectMany(l => l.Objects), o => o.Type == 0x49 || o.Type == 0x4A);
+        // Level 1's door kit: a BULLET door and its sign beside it.
+        Assert.Contains(a.Levels[0].Objects, o => o.Type == 0x40 && o.Subtype == 0x18 && o.WorldX == 320 && o.WorldY == 80);
+        Assert.Contains(a.Levels[0].Objects, o => o.Type == 0x49 && o.WorldX == 368);
     }
 
     private static Dictionary<string, byte[]> Files() => StandInRomSet.Build();

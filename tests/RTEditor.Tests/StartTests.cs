@@ -13,19 +13,17 @@ public class StartTests
     private static string RunMain(Type type, string[] args, params Action<Form>[] dialogs)
     {
         string status = "";
-        EventHandler idle = (_, _) =>
+        using var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (_, _) =>
         {
             var form = Application.OpenForms.OfType<MainForm>().FirstOrDefault();
             if (form == null || !form.Visible || Application.OpenForms.Count > 1) return;
             status = TestSupport.Field<ToolStripStatusLabel>(form, "_stsRomStatus").Text;
             form.Close();
         };
-        Application.Idle += idle;
-        try
-        {
-            TestSupport.WithDialogs(() => type.GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, new object[] { args }), dialogs);
-        }
-        finally { Application.Idle -= idle; }
+        timer.Start();
+        TestSupport.WithDialogs(() => type.GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, new object[] { args }), dialogs);
+        timer.Stop();
         return status;
     }
 

@@ -72,18 +72,20 @@ internal static class TestSupport
     public static List<string> WithDialogs(Action action, params Action<Form>[] answers)
     {
         var seen = new List<Form>();
-        EventHandler idle = (_, _) =>
+        // A timer ticks inside every modal loop; a dialog is answered again until it has closed.
+        using var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (_, _) =>
         {
             foreach (var f in Application.OpenForms.Cast<Form>().ToArray())
             {
-                if (f is MainForm || !f.Visible || seen.Contains(f)) continue;
-                seen.Add(f);
-                answers[seen.Count - 1](f);
+                if (f is MainForm || !f.Visible) continue;
+                if (!seen.Contains(f)) seen.Add(f);
+                answers[seen.IndexOf(f)](f);
             }
         };
-        Application.Idle += idle;
+        timer.Start();
         try { action(); }
-        finally { Application.Idle -= idle; }
+        finally { timer.Stop(); }
         return seen.Select(f => f.Text).ToList();
     }
 
