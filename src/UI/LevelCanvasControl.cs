@@ -167,8 +167,8 @@ public sealed class LevelCanvasControl : Control
         };
         using var bmp = _project.Gfx.RenderLevelBackground(one, _project.MetatileLibraries,
             ShowLayer0, ShowLayer1, ShowLayer2, ShowCollisionOverlay);
+        // A tela renderizada é opaca: o modo normal basta (SourceCopy no libgdiplus apaga o resto)
         using var g = Graphics.FromImage(CachedBackground);
-        g.CompositingMode = CompositingMode.SourceCopy;
         g.DrawImage(bmp, new Rectangle(cx * 256, (_level.HeightChunks - 1 - cy) * 256, 256, 256));
         Invalidate();
     }
