@@ -13,6 +13,13 @@ public class CanvasTests
     private sealed class Rig
     {
         public readonly MainForm Form = TestSupport.NewLoadedForm();
+
+        /// <summary>Level 1 (one screen high), or the level given, e.g. 3: two screens high.</summary>
+        public Rig(int level = 1)
+        {
+            if (level != 1) TestSupport.Call(Form, "SwitchToLevel", level - 1);
+        }
+
         public LevelCanvasControl Canvas => TestSupport.Field<LevelCanvasControl>(Form, "_canvas");
         public RtProject Project => TestSupport.Field<RtProject>(Form, "_project");
         public RtLevel Level => TestSupport.Field<RtLevel>(Form, "_currentLevel");
@@ -141,10 +148,11 @@ public class CanvasTests
     [Fact]
     public void PaintBlock_StrokeSetsBlocksOnTheLayerAndRedrawsTheCache()
     {
-        var r = new Rig();
+        var r = new Rig(3);
         r.Canvas.ToolMode = EditorToolMode.PaintMetatile;
         r.Canvas.ActiveBgLayer = 1;
-        var cell = r.Level.Chunks[0, r.Level.HeightChunks - 1];
+        // Tela de cima de uma fase de duas telas de altura: cy 1, linha 0 de blocos
+        var cell = r.Level.Chunks[0, 1];
         int id = cell.MetatileIds[1, 0, 0] == 1 ? 2 : 1;
         r.Canvas.ActiveMetatileId = id;
         int undo = r.UndoCount;
@@ -165,7 +173,7 @@ public class CanvasTests
     [Fact]
     public void PasteScreen_CopiesAllThreeLayersOfTheBrush()
     {
-        var r = new Rig();
+        var r = new Rig(3);
         r.Canvas.ToolMode = EditorToolMode.PaintChunk;
         var preset = r.Project.ChunkPresets.Last();
         r.Canvas.ActiveChunkBrush = preset;
@@ -173,7 +181,7 @@ public class CanvasTests
 
         r.Click(MouseButtons.Left, 300, 20);
 
-        var cell = r.Level.Chunks[1, r.Level.HeightChunks - 1];
+        var cell = r.Level.Chunks[1, 1];
         var layers = new[] { preset.Layer0, preset.Layer1, preset.Layer2 };
         for (int l = 0; l < 3; l++)
             for (int col = 0; col < 8; col++)
@@ -185,14 +193,15 @@ public class CanvasTests
     [Fact]
     public void BlockEyedropper_RightClickPicksTheBlockIntoThePalette()
     {
-        var r = new Rig();
+        var r = new Rig(3);
         r.Canvas.ToolMode = EditorToolMode.PaintMetatile;
         r.Canvas.ActiveBgLayer = 2;
-        int id = r.Level.Chunks[0, r.Level.HeightChunks - 1].MetatileIds[2, 3, 7];
+        // Tela de baixo (cy 0), bloco (3, 7): o piso
+        int id = r.Level.Chunks[0, 0].MetatileIds[2, 3, 7];
         Assert.NotEqual(r.Canvas.ActiveMetatileId, id);
         int undo = r.UndoCount;
 
-        r.Click(MouseButtons.Right, 3 * 32 + 5, 7 * 32 + 5);
+        r.Click(MouseButtons.Right, 3 * 32 + 5, 256 + 7 * 32 + 5);
 
         Assert.Equal(id, r.Canvas.ActiveMetatileId);
         Assert.Equal(2, TestSupport.Field<ComboBox>(r.Form, "_cmbBgLayer").SelectedIndex);
@@ -203,17 +212,17 @@ public class CanvasTests
     [Fact]
     public void ScreenEyedropper_RightClickCopiesTheScreenIntoANewPreset()
     {
-        var r = new Rig();
+        var r = new Rig(3);
         r.Canvas.ToolMode = EditorToolMode.PaintChunk;
         int count = r.Project.ChunkPresets.Count, undo = r.UndoCount;
 
         r.Click(MouseButtons.Right, 260, 10);
 
         var p = r.Project.ChunkPresets[0];
-        var cell = r.Level.Chunks[1, r.Level.HeightChunks - 1];
+        var cell = r.Level.Chunks[1, 1];
         Assert.Equal(count + 1, r.Project.ChunkPresets.Count);
         Assert.Same(p, r.Canvas.ActiveChunkBrush);
-        Assert.Equal((r.Level.LevelNumber, 1, r.Level.HeightChunks - 1, (int)r.Level.TileBank),
+        Assert.Equal((3, 1, 1, (int)r.Level.TileBank),
             (p.SourceLevel, p.SourceChunkX, p.SourceChunkY, p.TileBank));
         Assert.Equal(cell.MetatileIds[2, 4, 5], p.Layer2[4, 5]);
         Assert.Equal(cell.MetatileIds[0, 7, 0], p.Layer0[7, 0]);
@@ -223,19 +232,20 @@ public class CanvasTests
     [Fact]
     public void AlinharAoPiso_SnapsToTheWalkwayOrTheFrontFloorOfTheSetsCollision()
     {
-        var r = new Rig();
+        var r = new Rig(3);
         var e = r.Level.Enemies[0];
         r.Canvas.SelectedEnemy = e;
         var snap = AllButtons(TestSupport.Field<Panel>(r.Form, "_pnlEnemyProps")).Single(b => b.Text.Contains("Alinhar ao Piso"));
         int undo = r.UndoCount;
 
-        // Tela 1 tem passarela (plano de trás) na linha de blocos 4 e piso da frente na 7
-        (e.WorldX, e.WorldY) = (330, 200);
+        // Fase 3 (5x2): a coluna de telas 1 tem passarela (plano de trás) na linha de blocos 4 das
+        // duas telas e nenhum piso na de cima; a coluna 0 tem piso da frente na linha 7 das duas
+        (e.WorldX, e.WorldY) = (330, 300);
         TestSupport.Call(snap, "OnClick", EventArgs.Empty);
         Assert.Equal((128, (byte)0x40), (e.WorldY, e.FloorPlane));
-        (e.WorldX, e.WorldY) = (100, 200);
+        (e.WorldX, e.WorldY) = (100, 500);
         TestSupport.Call(snap, "OnClick", EventArgs.Empty);
-        Assert.Equal((32, (byte)0x80), (e.WorldY, e.FloorPlane));
+        Assert.Equal((288, (byte)0x80), (e.WorldY, e.FloorPlane));
         Assert.Equal(undo + 2, r.UndoCount);
     }
 
