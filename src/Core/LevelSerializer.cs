@@ -280,8 +280,213 @@ namespace RTEditor.Core
             };
         }
 
-        // SKELETON ONLY (to be replaced)
-        public static RomSpaceStats SerializeProjectToRoms(RtProject project, bool isTestOnly) => new RomSpaceStats();
+        /// <summary>
+        /// Writes everything a user can edit back in the layout LoadProject reads: level headers,
+        /// metatiles (edited ones at their offset, new ones in free room of their layer ROM), a tile
+        /// table for every screen layer whose blocks no table holds yet, the screens of the ten
+        /// levels and the demo level in the descriptor pool of rt3_20.m1 (964..0x2000), enemies
+        /// (also the second difficulty's set when SyncEnemiesToBothDifficulties is on), objects, and
+        /// the checksum of each 6809 program ROM that changed. Free room in a layer ROM is any run
+        /// of 0xFF bytes outside the tables and metatiles still in use. All writing goes to copies:
+        /// with isTestOnly only the figures come back; otherwise the copies are copied into
+        /// LoadInfo.RomFiles and new metatiles take their offsets once everything fitted, so a
+        /// throw (InvalidOperationException naming the pool or ROM that is full) changes nothing.
+        /// </summary>
+        public static RomSpaceStats SerializeProjectToRoms(RtProject project, bool isTestOnly)
+        {
+            var romFiles = project.LoadInfo.RomFiles;
+            string[] layerRomNames = { "rt1_17.f1", "rt1_18.h1", "rt3_19.k1" };
+            var work = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
+            foreach (string name in layerRomNames.Concat(new[] { "rt3_20.m1", "rt3_1b.9c", "rt3_2b.12c", "rt3_3.12d" }))
+                work[name] = (byte[])romFiles[name].Clone();
+
+            byte[] cpu1 = work["rt3_20.m1"];
+            byte[][] tileBanks = layerRomNames.Select(n => work[n]).ToArray();
+            byte[] enemyRom = work["rt3_1b.9c"];
+            byte[] cpu2 = work["rt3_2b.12c"];
+            byte[] enemiesRom = work["rt3_3.12d"];
+
+            var geometryOffsets = new List<int>();
+            for (int bank = 0; bank < 2; bank++)
+            {
+                int partTable = ReadU16(cpu1, 1 + bank * 2) - 0x6000;
+                for (int i = 0; i < 5; i++)
+                    geometryOffsets.Add(ReadU16(cpu1, partTable + 1 + i * 2) - 0x6000);
+            }
+            geometryOffsets.Add(947); // Demo Mode Level: as telas voltam ao pool tal como estão
+
+            // Offset de cada metatile na sua ROM de camada; os novos (0xFFFF) recebem lugar mais abaixo.
+            ushort[][] metaOffsets = project.MetatileLibraries.Select(lib => lib.Select(m => m.OriginalRomOffset).ToArray()).ToArray();
+            // Bytes que não podem ser reutilizados: tabelas e metatiles em uso, e o que este save escrever.
+            bool[][] reserved = tileBanks.Select(rom => new bool[rom.Length]).ToArray();
+            // Tabelas em uso por conteúdo (hex), para que uma tela com os mesmos blocos partilhe a tabela.
+            var tablesBySig = new[] { new Dictionary<string, ushort>(), new Dictionary<string, ushort>(), new Dictionary<string, ushort>() };
+            var screens = new List<(int ptrOff, byte[] desc)>();
+            var pendingTables = new List<(byte[] desc, int layer, int[] ids)>();
+
+            for (int g = 0; g < geometryOffsets.Count; g++)
+            {
+                int geoOff = geometryOffsets[g];
+                int width = cpu1[geoOff];
+                int height = cpu1[geoOff + 1];
+                for (int idx = 0; idx < width * height; idx++)
+                {
+                    int scrAddr = ReadU16(cpu1, geoOff + 13 + idx * 2) - 0x6000;
+                    int layersCount = cpu1[scrAddr];
+                    // Telas dos níveis são sempre reescritas com três camadas; as do demo são copiadas.
+                    byte[] desc = g < 10 ? new byte[] { 3, 0, 0, 0, 0, 0, 0 } : cpu1.AsSpan(scrAddr, 1 + layersCount * 2).ToArray();
+                    screens.Add((geoOff + 13 + idx * 2, desc));
+
+                    for (int l = 0; l < 3; l++)
+                    {
+                        bool kept = l < layersCount;
+                        ushort tileOff = kept ? ReadU16(cpu1, scrAddr + 1 + l * 2) : (ushort)0;
+                        int[] ids = new int[64];
+                        if (g < 10)
+                        {
+                            // Mesma ordem de linhas que LoadProject: a tabela de ponteiros começa pela linha de baixo.
+                            var cell = project.Levels[g].Chunks[idx % width, height - 1 - idx / width];
+                            for (int i = 0; i < 64; i++)
+                            {
+                                ids[i] = cell.MetatileIds[l, i % 8, i / 8];
+                                kept = kept && ReadU16(tileBanks[l], tileOff + i * 2) == metaOffsets[l][ids[i]];
+                            }
+                        }
+                        if (kept)
+                        {
+                            // Tela que ninguém mudou: mantém a tabela, que fica reservada.
+                            if (g < 10) WriteU16(desc, 1 + l * 2, tileOff);
+                            reserved[l].AsSpan(tileOff, 128).Fill(true);
+                            tablesBySig[l][Convert.ToHexString(tileBanks[l], tileOff, 128)] = tileOff;
+                        }
+                        else if (g < 10)
+                        {
+                            pendingTables.Add((desc, l, ids));
+                        }
+                    }
+                }
+            }
+
+            int AllocInLayer(int layer, int len)
+            {
+                byte[] rom = tileBanks[layer];
+                for (int i = 0, run = 0; i < rom.Length; i++)
+                {
+                    run = rom[i] == 0xFF && !reserved[layer][i] ? run + 1 : 0;
+                    if (run == len)
+                    {
+                        reserved[layer].AsSpan(i - len + 1, len).Fill(true);
+                        return i - len + 1;
+                    }
+                }
+                throw new InvalidOperationException($"Espaço da ROM de Cenário da Camada {layer} ({layerRomNames[layer]}) esgotado! Reutilize blocos ou telas existentes antes de salvar.");
+            }
+
+            for (int l = 0; l < 3; l++)
+            {
+                foreach (ushort off in metaOffsets[l])
+                    if (off != 0xFFFF) reserved[l].AsSpan(off, 32).Fill(true);
+            }
+            for (int l = 0; l < 3; l++)
+            {
+                var lib = project.MetatileLibraries[l];
+                for (int i = 0; i < lib.Count; i++)
+                {
+                    // Metatiles editados voltam ao seu offset; os novos vão para espaço livre da camada.
+                    if (metaOffsets[l][i] == 0xFFFF) metaOffsets[l][i] = (ushort)AllocInLayer(l, 32);
+                    lib[i].RawBytes.CopyTo(tileBanks[l], metaOffsets[l][i]);
+                }
+            }
+
+            foreach (var (desc, l, ids) in pendingTables)
+            {
+                var table = new byte[128];
+                for (int i = 0; i < 64; i++) WriteU16(table, i * 2, metaOffsets[l][ids[i]]);
+                string sig = Convert.ToHexString(table);
+                if (!tablesBySig[l].TryGetValue(sig, out ushort tileOff))
+                {
+                    tileOff = (ushort)AllocInLayer(l, 128);
+                    table.CopyTo(tileBanks[l], tileOff);
+                    tablesBySig[l][sig] = tileOff;
+                }
+                WriteU16(desc, 1 + l * 2, tileOff);
+            }
+
+            // Pool de descritores reescrito de 964 até 0x2000; telas iguais partilham uma cópia.
+            var descBySig = new Dictionary<string, ushort>(StringComparer.Ordinal);
+            int descCursor = 964;
+            foreach (var (ptrOff, desc) in screens)
+            {
+                string sig = Convert.ToHexString(desc);
+                if (!descBySig.TryGetValue(sig, out ushort scrPtr))
+                {
+                    if (descCursor + desc.Length > 0x2000)
+                        throw new InvalidOperationException("Espaço de Telas da ROM de Níveis (rt3_20.m1) esgotado! Reutilize telas existentes antes de salvar.");
+                    desc.CopyTo(cpu1, descCursor);
+                    scrPtr = (ushort)(0x6000 + descCursor);
+                    descBySig[sig] = scrPtr;
+                    descCursor += desc.Length;
+                }
+                WriteU16(cpu1, ptrOff, scrPtr);
+            }
+            cpu1.AsSpan(descCursor, 0x2000 - descCursor).Fill(0xFF);
+
+            for (int i = 0; i < 10; i++)
+            {
+                var lvl = project.Levels[i];
+                int geoOff = geometryOffsets[i];
+                cpu1[geoOff + 2] = lvl.TileBank;
+                cpu1[geoOff + 3] = lvl.StartChunkX;
+                cpu1[geoOff + 4] = lvl.StartChunkY;
+                cpu1[geoOff + 5] = lvl.CheckpointChunkX;
+                cpu1[geoOff + 6] = lvl.CheckpointChunkY;
+                cpu1[geoOff + 7] = lvl.EndChunkX;
+                cpu1[geoOff + 8] = lvl.EndChunkY;
+                Array.Copy(lvl.ScrollSpeedBytes, 0, cpu1, geoOff + 9, 4);
+            }
+
+            int enemyUsed = PackEnemiesIntoBank(project.Levels, enemiesRom, 0x4000, cpu2, ReadU16(cpu2, 26800) - 0x8000);
+            // Segundo conjunto de dificuldade (banco 0x6000): só com a sincronização ligada.
+            if (project.SyncEnemiesToBothDifficulties)
+                PackEnemiesIntoBank(project.Levels, enemiesRom, 0x6000, cpu2, ReadU16(cpu2, 26804) - 0x8000);
+            int objectUsed = PackObjectsIntoCpu1(project.Levels, enemyRom);
+
+            foreach (string name in new[] { "rt3_1b.9c", "rt3_2b.12c" })
+            {
+                if (!work[name].AsSpan().SequenceEqual(romFiles[name]))
+                    RomValidator.Fix6809RomChecksum(work[name]);
+            }
+
+            // Tabelas de 128 bytes que ainda cabem nas sequências livres de cada ROM de camada.
+            var freeSlots = new int[3];
+            for (int l = 0; l < 3; l++)
+            {
+                for (int i = 0, run = 0; i < tileBanks[l].Length; i++)
+                {
+                    run = tileBanks[l][i] == 0xFF && !reserved[l][i] ? run + 1 : 0;
+                    if (run == 128) { freeSlots[l]++; run = 0; }
+                }
+            }
+
+            if (!isTestOnly)
+            {
+                // Tudo coube: as cópias entram nos arrays carregados (que o GraphicsDecoder também referencia).
+                foreach (var kv in work) kv.Value.CopyTo(romFiles[kv.Key], 0);
+                for (int l = 0; l < 3; l++)
+                {
+                    for (int i = 0; i < metaOffsets[l].Length; i++)
+                        project.MetatileLibraries[l][i].OriginalRomOffset = metaOffsets[l][i];
+                }
+            }
+
+            return new RomSpaceStats
+            {
+                EnemyBankUsedBytes = enemyUsed,
+                ObjectPoolUsedBytes = objectUsed,
+                DescriptorPoolUsedBytes = descCursor - 964,
+                LayerChunkFreeSlots = freeSlots
+            };
+        }
 
         /// <summary>
         /// Packs all ten levels' enemies into sub3 at bankOffset: first ten per-level chunk pointer
