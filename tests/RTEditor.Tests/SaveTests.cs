@@ -99,6 +99,23 @@ public class SaveTests
     }
 
     [Fact]
+    public void PaintedBlock_AddsOneTileTable_AndUnchangedScreensKeepTheirs()
+    {
+        var p = TestSupport.LoadProject(TestSupport.NewZip());
+        var before = Snapshot(p);
+        var ids = p.Levels[0].Chunks[0, 0].MetatileIds;
+        ids[0, 5, 5] = (ids[0, 5, 5] + 1) % p.MetatileLibraries[0].Count;
+
+        LevelSerializer.SerializeProjectToRoms(p, isTestOnly: false);
+
+        byte[] layer0 = p.LoadInfo.RomFiles["rt1_17.f1"];
+        int changed = Enumerable.Range(0, layer0.Length).Count(i => layer0[i] != before["rt1_17.f1"][i]);
+        Assert.InRange(changed, 1, 128);
+        Assert.Equal(before["rt1_18.h1"], p.LoadInfo.RomFiles["rt1_18.h1"]);
+        Assert.Equal(before["rt3_19.k1"], p.LoadInfo.RomFiles["rt3_19.k1"]);
+    }
+
+    [Fact]
     public void SecondDifficultySet_IsWrittenWhenSyncIsOn_AndLeftWhenOff()
     {
         byte[] record = { 0x01, 0x5A, 0xA5, 0x3C, 0x01, 0x77, 0x66 };
@@ -161,6 +178,8 @@ public class SaveTests
     {
         string zip = TestSupport.NewZip();
         using var form = TestSupport.NewLoadedForm(zip);
+        TestSupport.Field<RtProject>(form, "_project").Levels[0].Objects[0].WorldX += 5;
+        Assert.True((bool)TestSupport.Call(form, "SaveRom", false)!);
         string mame = Path.Combine(TestSupport.TempDir("mame"), "mame.exe");
         File.Copy(typeof(MameStandIn).Assembly.Location, mame);
         typeof(MainForm).GetField("_mameExePath", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(form, mame);
@@ -173,6 +192,7 @@ public class SaveTests
         Thread.Sleep(300);
         string text = File.ReadAllText(log);
         uint crc = RomValidator.ComputeCrc32(RomValidator.LoadAndValidateRev3(zip).RomFiles["rt3_1b.9c"]);
+        Assert.NotEqual(0x7D252A1Bu, crc);
         Assert.Contains(zip, text);
         Assert.Contains($"CRC {crc:x8}", text);
     }
