@@ -182,9 +182,9 @@ public class SaveTests
         Assert.True((bool)TestSupport.Call(form, "SaveRom", false)!);
         string mame = Path.Combine(TestSupport.TempDir("mame"), "mame.exe");
         File.Copy(typeof(MameStandIn).Assembly.Location, mame);
-        typeof(MainForm).GetField("_mameExePath", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(form, mame);
 
-        TestSupport.Call(form, "TestInMame");
+        // The configured path does not exist here, so F5 first asks for the executable.
+        TestSupport.WithDialogs(() => TestSupport.Call(form, "TestInMame"), d => TestSupport.ChooseFile(d, mame));
 
         string log = Path.Combine(Path.GetDirectoryName(mame)!, "mame.log");
         var sw = Stopwatch.StartNew();
@@ -195,5 +195,62 @@ public class SaveTests
         Assert.NotEqual(0x7D252A1Bu, crc);
         Assert.Contains(zip, text);
         Assert.Contains($"CRC {crc:x8}", text);
+    }
+
+    [Fact]
+    public void StatusBarShowsFreeRoomAfterEachEditOrWhyItNoLongerFits()
+    {
+        using var form = TestSupport.NewLoadedForm();
+        var status = TestSupport.Field<ToolStripStatusLabel>(form, "_stsCapacity");
+        var canvas = TestSupport.Field<RTEditor.UI.LevelCanvasControl>(form, "_canvas");
+        var project = TestSupport.Field<RtProject>(form, "_project");
+        string before = status.Text;
+
+        canvas.ToolMode = EditorToolMode.PlaceEnemy;
+        TestSupport.Call(canvas, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 20, 400, 0));
+        Assert.StartsWith("ROM Livre — Inimigos: ", status.Text);
+        Assert.NotEqual(before, status.Text);
+
+        // 32 different enemies (the most a screen holds) on every screen of every level.
+        foreach (var l in project.Levels)
+            for (int i = 0; i < l.WidthChunks * 32; i++) l.Enemies.Add(new RtEnemy { WorldX = i * 8, WorldY = i % 200 });
+        TestSupport.Call(canvas, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 60, 400, 0));
+        Assert.Equal("⚠ Limite de Memória ROM: Espaço da ROM de Inimigos (rt3_3.12d) esgotado! Remova alguns inimigos antes de salvar.", status.Text);
+    }
+
+    [Fact]
+    public void SaveAsAndAFolderSetAskForAZip()
+    {
+        using var form = TestSupport.NewLoadedForm(TestSupport.Folder());
+        TestSupport.Field<RtProject>(form, "_project").Levels[2].EndChunkX = 2;
+        string target = Path.Combine(TestSupport.TempDir("saveas"), "rthunder.zip");
+        // Ctrl+S on a set loaded from a folder asks where to write the zip.
+        var titles = TestSupport.WithDialogs(() => Assert.True((bool)TestSupport.Call(form, "SaveRom", false)!), d => TestSupport.ChooseFile(d, target));
+        Assert.Equal(new[] { "Salvar ROM Rolling Thunder (Rev 3)" }, titles);
+        Assert.Equal(2, TestSupport.LoadProject(target).Levels[2].EndChunkX);
+
+        // Save As writes another zip and leaves the first one as it was.
+        string other = Path.Combine(TestSupport.TempDir("saveas2"), "copia.zip");
+        TestSupport.Field<RtProject>(form, "_project").Levels[2].EndChunkX = 3;
+        TestSupport.WithDialogs(() => TestSupport.Call(form, "SaveRom", true), d => TestSupport.ChooseFile(d, other));
+        Assert.Equal(3, TestSupport.LoadProject(other).Levels[2].EndChunkX);
+        Assert.Equal(2, TestSupport.LoadProject(target).Levels[2].EndChunkX);
+    }
+
+    [Fact]
+    public void ClosingWithUnsavedChangesAsks()
+    {
+        string zip = TestSupport.NewZip();
+        // Shown with the set given, as at start-up, so no welcome question comes first.
+        var form = new MainForm(zip);
+        form.Show();
+        TestSupport.Call(form, "ApplyLevelHeaderEdits");
+        // Cancel keeps the window open; Yes saves over the zip and closes.
+        TestSupport.WithDialogs(form.Close, d => TestSupport.Click(d, "Cancel"));
+        Assert.False(form.IsDisposed);
+        TestSupport.WithDialogs(form.Close, d => TestSupport.Click(d, "Yes"));
+        Assert.True(form.IsDisposed);
+        Assert.True(File.Exists(zip + ".bak"));
+        Assert.False(RomValidator.LoadAndValidateRev3(zip).IsCleanOriginalRev3);
     }
 }
