@@ -1718,6 +1718,7 @@ namespace RTEditor
             // selected enemy or object instances.
             _canvas.SelectedEnemy = null; _canvas.SelectedObject = null;
             _canvas.RebuildFullBackgroundCache(); _minimap.SetLevelAndBackground(_currentLevel, _canvas.CachedBackground!);
+            RebuildMetatilePalette();
             OnLevelDataChanged(); RefreshInspectorFromSelection();
         }
 
@@ -1733,6 +1734,7 @@ namespace RTEditor
             _currentLevel.RestoreFromSnapshot(fut);
             _canvas.SelectedEnemy = null; _canvas.SelectedObject = null;
             _canvas.RebuildFullBackgroundCache(); _minimap.SetLevelAndBackground(_currentLevel, _canvas.CachedBackground!);
+            RebuildMetatilePalette();
             OnLevelDataChanged(); RefreshInspectorFromSelection();
         }
 
@@ -1752,6 +1754,7 @@ namespace RTEditor
             _hasUnsavedChanges = true;
             UpdateWindowTitle();
             RefreshEntityListBox();
+            _canvas.Invalidate();
             _minimap.SetLevelAndBackground(_currentLevel!, _canvas.CachedBackground!);
             UpdateCapacityStatus();
         }
