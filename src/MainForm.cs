@@ -223,10 +223,11 @@ namespace RTEditor
             {
                 if (_project == null) return;
                 // An eyedropped screen is inserted at the front so it is item 0 in the unfiltered
-                // palette and can be selected at once.
+                // palette; a filter for another level hides it, so the brush is set from the preset.
                 _project.ChunkPresets.Insert(0, preset);
                 RebuildChunkPalette();
-                _chunkPalette.SelectedIndex = 0;
+                _chunkPalette.SelectedIndex = _filteredChunkPresets.IndexOf(preset);
+                _canvas.ActiveChunkBrush = preset;
             };
 
             centerPanel.Controls.Add(_canvas);
@@ -1505,9 +1506,9 @@ namespace RTEditor
                     _picSelectedPreview.Image = _project.Gfx.RenderEnemySpriteIcon(enemy.Type, enemy.InitState, enemy.Param2, 64, 64);
                     _lblSelectedTitle.Text = $"👾 {RtCatalog.GetEnemyName(enemy.Type, enemy.Param2)}\nTela ({enemy.WorldX >> 8}, {enemy.WorldY >> 8}) | X={enemy.WorldX}, Y={enemy.WorldY}";
 
-                    // Unknown type bytes fall back to index 0, so opening an unlisted enemy shows
-                    // Masker, and any inspector edit would then write 0x04.
-                    _cmbInsEnemyType.SelectedIndex = enemy.Type switch { 0x04 => 0, 0x08 => 1, 0x0C => 2, 0x10 => 3, 0x20 => 4, 0x24 => 5, 0x28 => 6, 0x2C => 7, _ => 0 };
+                    // Unknown type bytes select no item, so an inspector edit keeps the enemy's own
+                    // type byte.
+                    _cmbInsEnemyType.SelectedIndex = enemy.Type switch { 0x04 => 0, 0x08 => 1, 0x0C => 2, 0x10 => 3, 0x20 => 4, 0x24 => 5, 0x28 => 6, 0x2C => 7, _ => -1 };
                     _nudInsEnemyVariant.Value = enemy.ColorVariant;
                     _chkInsEnemyLeft.Checked = enemy.FacingLeft;
                     _nudInsEnemyStateRaw.Value = enemy.InitState;
@@ -1544,7 +1545,7 @@ namespace RTEditor
                     _picSelectedPreview.Image = _project.Gfx.RenderObjectSpriteIcon(obj.Type, 64, 64);
                     _lblSelectedTitle.Text = $"🚪 {RtCatalog.GetObjectName(obj.Type, obj.Subtype)}\nTela ({obj.WorldX >> 8}, {obj.WorldY >> 8}) | X={obj.WorldX}, Y={obj.WorldY}";
 
-                    _cmbInsObjType.SelectedIndex = obj.Type switch { 0x40 => 0, 0x41 => 1, 0x42 => 2, 0x43 => 3, 0x48 => 4, 0x49 => 5, 0x4A => 6, 0x4C => 7, 0x4D => 8, 0x50 => 9, _ => 0 };
+                    _cmbInsObjType.SelectedIndex = obj.Type switch { 0x40 => 0, 0x41 => 1, 0x42 => 2, 0x43 => 3, 0x48 => 4, 0x49 => 5, 0x4A => 6, 0x4C => 7, 0x4D => 8, 0x50 => 9, _ => -1 };
                     _cmbInsDoorReward.Enabled = obj.IsDoor;
                     _chkInsDoorUpperBit.Enabled = obj.IsDoor;
                     if (obj.IsDoor)
@@ -1875,6 +1876,9 @@ namespace RTEditor
                 // the patched ROM files.
                 var stats = LevelSerializer.SerializeProjectToRoms(_project, isTestOnly: false);
                 RomValidator.SaveToZip(outPath, _project.LoadInfo.RomFiles, _project.LoadInfo.ExtraZipEntries, backupOriginal: true);
+                // The saved zip becomes the source, so the next plain Save writes to it.
+                _project.LoadInfo.SourcePath = outPath;
+                _project.LoadInfo.LoadedFromZip = true;
                 _hasUnsavedChanges = false;
 
                 _stsRomStatus.Text = "✔ Salvo em " + Path.GetFileName(outPath) + " (Backup .bak garantido)";
@@ -1946,34 +1950,41 @@ namespace RTEditor
                 if (res == DialogResult.Yes && !SaveRom(false)) return;
             }
 
-            string outDir;
-            // MAME finds the set by zip name in the rompath, so a source zip that is already named
-            // rthunder.zip is used in place and anything else is written to a temp folder.
-            if (_project.LoadInfo.LoadedFromZip && Path.GetFileName(_project.LoadInfo.SourcePath).Equals("rthunder.zip", StringComparison.OrdinalIgnoreCase))
+            try
             {
-                outDir = Path.GetDirectoryName(_project.LoadInfo.SourcePath)!;
-            }
-            else
-            {
-                outDir = Path.Combine(Path.GetTempPath(), "RTEditor_MameTest");
-                Directory.CreateDirectory(outDir);
-                LevelSerializer.SerializeProjectToRoms(_project, isTestOnly: false);
-                RomValidator.SaveToZip(Path.Combine(outDir, "rthunder.zip"), _project.LoadInfo.RomFiles, _project.LoadInfo.ExtraZipEntries, backupOriginal: false);
-            }
+                string outDir;
+                // MAME finds the set by zip name in the rompath, so a source zip that is already named
+                // rthunder.zip is used in place and anything else is written to a temp folder.
+                if (_project.LoadInfo.LoadedFromZip && Path.GetFileName(_project.LoadInfo.SourcePath).Equals("rthunder.zip", StringComparison.OrdinalIgnoreCase))
+                {
+                    outDir = Path.GetDirectoryName(_project.LoadInfo.SourcePath)!;
+                }
+                else
+                {
+                    outDir = Path.Combine(Path.GetTempPath(), "RTEditor_MameTest");
+                    Directory.CreateDirectory(outDir);
+                    LevelSerializer.SerializeProjectToRoms(_project, isTestOnly: false);
+                    RomValidator.SaveToZip(Path.Combine(outDir, "rthunder.zip"), _project.LoadInfo.RomFiles, _project.LoadInfo.ExtraZipEntries, backupOriginal: false);
+                }
 
-            var psi = new System.Diagnostics.ProcessStartInfo
+                var psi = new System.Diagnostics.ProcessStartInfo
+                {
+                    FileName = _mameExePath,
+                    WorkingDirectory = Path.GetDirectoryName(_mameExePath)!,
+                    UseShellExecute = false
+                };
+                // ArgumentList passes each argument separately, so an outDir with spaces needs no
+                // quoting.
+                psi.ArgumentList.Add("rthunder");
+                psi.ArgumentList.Add("-rompath");
+                psi.ArgumentList.Add(outDir);
+                psi.ArgumentList.Add("-window");
+                System.Diagnostics.Process.Start(psi);
+            }
+            catch (Exception ex)
             {
-                FileName = _mameExePath,
-                WorkingDirectory = Path.GetDirectoryName(_mameExePath)!,
-                UseShellExecute = false
-            };
-            // ArgumentList passes each argument separately, so an outDir with spaces needs no
-            // quoting.
-            psi.ArgumentList.Add("rthunder");
-            psi.ArgumentList.Add("-rompath");
-            psi.ArgumentList.Add(outDir);
-            psi.ArgumentList.Add("-window");
-            System.Diagnostics.Process.Start(psi);
+                MessageBox.Show(this, "Não foi possível abrir o MAME:\n" + ex.Message, "RTEditor — Testar no MAME", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
         }
 
         // ------------------------------------------------------------------

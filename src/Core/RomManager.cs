@@ -28,10 +28,10 @@ namespace RTEditor.Core
         /// True only for an unmodified rev 3 ROM set.
         /// </summary>
         public bool IsCleanOriginalRev3 { get; init; }
-        public bool LoadedFromZip { get; init; }
+        public bool LoadedFromZip { get; set; }
         public string StatusTitle { get; init; } = string.Empty;
         public string ErrorMessage { get; init; } = string.Empty;
-        public string SourcePath { get; init; } = string.Empty;
+        public string SourcePath { get; set; } = string.Empty;
         /// <summary>
         /// Keys compare case-insensitively, so file name lookups ignore case.
         /// </summary>

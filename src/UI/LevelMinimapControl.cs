@@ -150,7 +150,7 @@ public sealed class LevelMinimapControl : Control
         if (_level == null || _miniBg == null)
         {
             using var brush = new SolidBrush(Color.FromArgb(120, 130, 150));
-            var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+            using var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
             g.DrawString("Minimapa (carregue a ROM Rolling Thunder Rev 3)", Font, brush, ClientRectangle, sf);
             return;
         }

@@ -281,11 +281,11 @@ public sealed class MetatileEditorDialog : Form
 
     private void HandleCanvasClick(MouseEventArgs e)
     {
-        // Mouse position divided by 56 gives the cell column and row. The unsigned compare also
-        // rejects negative coordinates that drag capture can deliver when the pointer leaves the
-        // canvas.
-        int mx = e.X / 56;
-        int my = e.Y / 56;
+        // Mouse position divided by 56 gives the cell column and row. Floor division keeps the
+        // negative coordinates that drag capture can deliver when the pointer leaves the canvas
+        // negative, so the unsigned compare rejects them.
+        int mx = (int)Math.Floor(e.X / 56.0);
+        int my = (int)Math.Floor(e.Y / 56.0);
         if ((uint)mx >= 4 || (uint)my >= 4) return;
 
         if (e.Button == MouseButtons.Left)

@@ -220,7 +220,7 @@ public sealed class TilePaletteControl : Panel
         using var gridPen = new Pen(Color.FromArgb(55, 62, 76), 1f);
         using var textBrush = new SolidBrush(Color.FromArgb(210, 218, 230));
         using var smallFont = new Font("Segoe UI", 7.2f, FontStyle.Regular);
-        var sfLabel = new StringFormat { Alignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap };
+        using var sfLabel = new StringFormat { Alignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap };
 
         for (int i = 0; i < _items.Count; i++)
         {

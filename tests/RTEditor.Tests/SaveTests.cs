@@ -198,6 +198,25 @@ public class SaveTests
     }
 
     [Fact]
+    public void TestInMame_ShowsWhyTheTempZipCouldNotBeWritten()
+    {
+        using var form = TestSupport.NewLoadedForm(TestSupport.Folder());
+        string mame = Path.Combine(TestSupport.TempDir("mame"), "mame.exe");
+        File.Copy(typeof(MameStandIn).Assembly.Location, mame);
+        // A folder where the temp zip goes makes its write fail.
+        string temp = Path.Combine(Path.GetTempPath(), "RTEditor_MameTest", "rthunder.zip");
+        if (File.Exists(temp)) File.Delete(temp);
+        Directory.CreateDirectory(temp);
+        try
+        {
+            var titles = TestSupport.WithDialogs(() => TestSupport.Call(form, "TestInMame"), d => TestSupport.ChooseFile(d, mame), d => TestSupport.Click(d, "OK"));
+            Assert.Equal("RTEditor — Testar no MAME", titles[1]);
+            Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(mame)!, "mame.log")));
+        }
+        finally { Directory.Delete(temp); }
+    }
+
+    [Fact]
     public void StatusBarShowsFreeRoomAfterEachEditOrWhyItNoLongerFits()
     {
         using var form = TestSupport.NewLoadedForm();
@@ -235,6 +254,20 @@ public class SaveTests
         TestSupport.WithDialogs(() => TestSupport.Call(form, "SaveRom", true), d => TestSupport.ChooseFile(d, other));
         Assert.Equal(3, TestSupport.LoadProject(other).Levels[2].EndChunkX);
         Assert.Equal(2, TestSupport.LoadProject(target).Levels[2].EndChunkX);
+    }
+
+    [Fact]
+    public void PlainSaveAfterSaveAs_WritesTheNewZip()
+    {
+        string zip = TestSupport.NewZip();
+        using var form = TestSupport.NewLoadedForm(zip);
+        string other = Path.Combine(TestSupport.TempDir("saveas3"), "copia.zip");
+        TestSupport.WithDialogs(() => TestSupport.Call(form, "SaveRom", true), d => TestSupport.ChooseFile(d, other));
+        TestSupport.Field<RtProject>(form, "_project").Levels[2].EndChunkX = 2;
+        Assert.True((bool)TestSupport.Call(form, "SaveRom", false)!);
+        Assert.Equal(2, TestSupport.LoadProject(other).Levels[2].EndChunkX);
+        Assert.False(File.Exists(zip + ".bak"));
+        Assert.Contains("copia.zip", form.Text);
     }
 
     [Fact]
